@@ -4,6 +4,8 @@
  * from game data. PickList keeps picked unlockable names in first-seen order without repeats, read
  * from one comma-separated string and written back by Serialize.
  */
+using System.Collections.Generic;
+
 namespace PickedSkills;
 
 /// <summary>The states a button in the loadout can be in.</summary>
@@ -97,10 +99,9 @@ public static class PickRules
 /// </summary>
 public sealed class PickList
 {
-    private readonly System.Collections.Generic.List<string> names
-        = new System.Collections.Generic.List<string>();
+    private readonly List<string> names = new List<string>();
 
-    public System.Collections.Generic.IReadOnlyList<string> Names => names;
+    public IReadOnlyList<string> Names => names;
 
     /// <summary>
     /// Pieces are trimmed, and empty or repeated ones are dropped: " a, b,,a " gives a and b, which
