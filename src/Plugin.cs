@@ -20,6 +20,7 @@ using RoR2.ExpansionManagement;
 using RoR2.Skills;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
@@ -270,7 +271,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     static void AddButtonPostfix(
         object __instance, LoadoutPanelController owner, Sprite __state,
-        string titleToken, string bodyToken, Color tooltipColor, UnityEngine.Events.UnityAction callback,
+        string titleToken, string bodyToken, Color tooltipColor, UnityAction callback,
         string unlockableName, bool isWIP)
     {
         Sprite icon = __state;
@@ -364,7 +365,7 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     /// <summary>Makes the button act and look like an unlocked skill's, with the picked badge.</summary>
-    static void ShowAsPicked(HGButton button, Sprite icon, UnityEngine.Events.UnityAction callback)
+    static void ShowAsPicked(HGButton button, Sprite icon, UnityAction callback)
     {
         // Added as a listener, so any listeners already on the button stay.
         button.onClick.AddListener(callback);
