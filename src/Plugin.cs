@@ -109,7 +109,7 @@ public sealed class Plugin : BaseUnityPlugin
 
         // Every member is checked before anything is patched, so each missing one is logged and
         // only a full set of patches is ever applied.
-        ValueTuple<string, object>[] found =
+        (string, object)[] found =
         {
             ("BodyLoadout.IsSkillVariantLocked", isSkillVariantLocked),
             ("Row.FromSkillSlot", fromSkillSlot),
